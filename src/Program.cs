@@ -13,7 +13,7 @@ namespace SelroLor.Tools.SmbClientRepair
 
         private const string DirectoryCacheLifetime = "DirectoryCacheLifetime";
 
-        private const string FileInfoCacheLifetime="FileInfoCacheLifetime";
+        private const string FileInfoCacheLifetime = "FileInfoCacheLifetime";
 
         private const string FileNotFoundCacheLifetime = "FileNotFoundCacheLifetime";
 
@@ -74,7 +74,7 @@ namespace SelroLor.Tools.SmbClientRepair
                                 Console.WriteLine($@"Hodnota kľúča je rovnaká ""{FileInfoCacheLifetime}""={fileInfoCacheLifetime}.");
                             }
                         }
-                        catch(Exception exc)
+                        catch (Exception exc)
                         {
                             Console.ForegroundColor = ConsoleColor.Red;
                             Console.WriteLine($@"Hodnotu kľúča ""{FileInfoCacheLifetime}"" sa nepodarilo prečítať.");
@@ -98,7 +98,7 @@ namespace SelroLor.Tools.SmbClientRepair
                             cache.SetValue(FileInfoCacheLifetime, 0, RegistryValueKind.DWord);
                             Console.WriteLine($@"Hodnota kľúča ""{FileInfoCacheLifetime}""=dword:00000000 bola úspešne zapísaná.");
                         }
-                        catch(Exception exc)
+                        catch (Exception exc)
                         {
                             Console.ForegroundColor = ConsoleColor.Red;
                             Console.WriteLine($@"Hodnotu kľúča ""{FileInfoCacheLifetime}"" sa nepodarilo zapísať.");
