@@ -23,8 +23,8 @@ namespace SelroLor.Tools.SmbClientRepair
         /// </summary>
         public static void Main(string[] args)
         {
-            Console.WriteLine($"SmbClientRepair - Tento nástroj slúži na opravu niektorých parametrov pre SMB 3.0 klienta v registroch, ktoré môžu spôsobovať poškodzovanie MDB databáz pri sieťovom prístupe.");
-            Console.WriteLine($"Copyright © 2020 SELROLOR s.r.o.");
+            Console.WriteLine("SmbClientRepair - Tento nástroj slúži na opravu niektorých parametrov pre SMB 3.0 klienta v registroch, ktoré môžu spôsobovať poškodzovanie MDB databáz pri sieťovom prístupe.");
+            Console.WriteLine("Copyright © 2020 SELROLOR s.r.o.");
             Console.ForegroundColor = ConsoleColor.Red;
             Console.WriteLine();
             Console.WriteLine("UPOZORNENIE!!!");
@@ -200,7 +200,7 @@ namespace SelroLor.Tools.SmbClientRepair
                     else
                     {
                         Console.ForegroundColor = ConsoleColor.Red;
-                        Console.WriteLine($@"V registroch sa nenašla požadovaná položka.");
+                        Console.WriteLine("V registroch sa nenašla požadovaná položka.");
                         Console.ForegroundColor = ConsoleColor.White;
                     }
                 }
